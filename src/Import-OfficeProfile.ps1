@@ -230,7 +230,7 @@ if ($WhatIf) {
         }
         $lines += '[ ] Start Word, Excel and Outlook once and check that templates, macros and the ribbon look right.'
         Set-Content -LiteralPath (Join-Path $Source 'POST-IMPORT-CHECKLIST.txt') -Value $lines -Encoding UTF8
-        Log TODO 'Read POST-IMPORT-CHECKLIST.txt in the saved folder.'
+        Log OK 'Wrote POST-IMPORT-CHECKLIST.txt in the saved folder'
     }
 }
 
