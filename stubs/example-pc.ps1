@@ -1,8 +1,10 @@
 # Fills the stand-in PC (OMA_STANDIN_PC) and the user folders with a small example old PC, for trying
 # the program here. Run it through the stand-in so that the stand-in registry is loaded:
-#   stubs/powershell.exe -File stubs/example-pc.ps1
+#   stubs/powershell.exe -File stubs/example-pc.ps1 [-NewPc]
 # Office 16.0 is installed, 15.0 left only registry keys, Outlook has an account store (.ost) and a
-# .pst open, and one more .pst lies in Documents\Outlook Files unopened.
+# .pst open, and one more .pst lies in Documents\Outlook Files unopened. With -NewPc: only Office
+# 16.0, the 15.0 leftover and Outlook with no data files, a PC to restore onto.
+param([switch]$NewPc)
 $ErrorActionPreference = 'Stop'
 $pc = $env:OMA_STANDIN_PC
 $office = Join-Path $pc 'Program Files/Microsoft Office/root/Office16'
@@ -24,6 +26,16 @@ Windows Registry Editor Version 5.00
 
 [HKEY_CURRENT_USER\Software\Microsoft\Office\15.0\Common\General]
 "FirstRun"=dword:00000000
+"@ | Set-Content $reg
+reg.exe import $reg
+if ($NewPc) {
+    @{ Stores = @(); Accounts = @() } | ConvertTo-Json | Set-Content (Join-Path $pc 'outlook.json')
+    Write-Output "New PC filled: $pc"
+    return
+}
+
+@"
+Windows Registry Editor Version 5.00
 
 [HKEY_CURRENT_USER\Software\Microsoft\Office\16.0\Common\General]
 "ShownFirstRunOptin"=dword:00000001
