@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace OfficeMigrationAssistant.Tests
@@ -10,7 +10,7 @@ namespace OfficeMigrationAssistant.Tests
     public class RunnerTests
     {
         [Fact]
-        public void RunAsyncReportsLevelsRawLinesStderrAndTheExitCode()
+        public async Task RunAsyncReportsLevelsRawLinesStderrAndTheExitCode()
         {
             using (var pc = new StandInPc())
             {
@@ -21,7 +21,7 @@ namespace OfficeMigrationAssistant.Tests
                     "[Console]::Error.WriteLine('went wrong')\n" +
                     "exit 2\n");
                 var lines = new List<ScriptLine>();
-                int code = ScriptRunner.RunAsync(script, "", delegate(ScriptLine l) { lock (lines) lines.Add(l); }, false, CancellationToken.None).Result;
+                int code = await ScriptRunner.RunAsync(script, "", delegate(ScriptLine l) { lock (lines) lines.Add(l); }, false, CancellationToken.None);
 
                 Assert.Equal(2, code);
                 Assert.Contains(lines, l => l.Level == LogLevel.Ok && l.Message == "saved");
