@@ -157,6 +157,7 @@ if ($SkipPst) {
         $ns = $ol.GetNamespace('MAPI')
         $ns.Logon($null, $null, $false, $false)
         $null = New-Item -ItemType Directory -Force (Join-Path $Destination 'Outlook')
+        $paths = New-Object System.Collections.ArrayList
         try {
             if ($PimOnly) {
                 # Every calendar and contacts folder, as the program's folder search finds them: the
@@ -191,27 +192,29 @@ if ($SkipPst) {
                 Add-Item 'DataFile' 'Calendars and contacts' 'Outlook\Calendars-and-contacts.pst'
                 Log OK "Calendars and contacts: $total folder(s) collected into Calendars-and-contacts.pst; mail stays behind"
             } else {
-                $paths = New-Object System.Collections.ArrayList
                 foreach ($store in $ns.Stores) { if ($store.FilePath) { [void]$paths.Add($store.FilePath) } }
-                foreach ($dir in (Join-Path $env:USERPROFILE 'Documents\Outlook Files'), (Join-Path $env:LOCALAPPDATA 'Microsoft\Outlook')) {
-                    if (Test-Path -LiteralPath $dir) { foreach ($f in Get-ChildItem -LiteralPath $dir -Filter *.pst -File) { [void]$paths.Add($f.FullName) } }
-                }
-                # The files are copied with Outlook closed, unless it was already running.
-                if (-not $outlookWasRunning) { $ol.Quit() }
-                foreach ($path in ($paths | Sort-Object -Unique)) {
-                    $name = Split-Path $path -Leaf
-                    if ($name -like '*.ost') { Log SKIP "${name}: an account's offline copy - mail on the server downloads again"; continue }
-                    Save-Part $name {
-                        $saved = "Outlook\$name"
-                        for ($i = 2; Test-Path -LiteralPath (Join-Path $Destination $saved); $i++) { $saved = "Outlook\$([IO.Path]::GetFileNameWithoutExtension($name)) ($i).pst" }
-                        Copy-Item -LiteralPath $path -Destination (Join-Path $Destination $saved)
-                        Add-Item 'DataFile' $name $saved
-                        Log OK ('{0}: {1:N1} MB' -f $name, ((Get-Item -LiteralPath $path).Length / 1MB))
-                    }
-                }
             }
         } finally {
+            # Outlook is closed again if this started it, so that its data files copy cleanly.
+            if (-not $outlookWasRunning) { try { $ol.Quit() } catch { } }
             try { [void][Runtime.InteropServices.Marshal]::ReleaseComObject($ol) } catch { }
+        }
+        if ($PimOnly) { return }
+        foreach ($dir in (Join-Path $env:USERPROFILE 'Documents\Outlook Files'), (Join-Path $env:LOCALAPPDATA 'Microsoft\Outlook')) {
+            if (Test-Path -LiteralPath $dir) { foreach ($f in Get-ChildItem -LiteralPath $dir -Filter *.pst -File) { [void]$paths.Add($f.FullName) } }
+        }
+        $used = @{}
+        foreach ($path in ($paths | Sort-Object -Unique)) {
+            $name = Split-Path $path -Leaf
+            if ($name -like '*.ost') { Log SKIP "${name}: an account's offline copy - mail on the server downloads again"; continue }
+            Save-Part $name {
+                $saved = "Outlook\$name"
+                for ($i = 2; $used.ContainsKey($saved); $i++) { $saved = "Outlook\$([IO.Path]::GetFileNameWithoutExtension($name)) ($i).pst" }
+                $used[$saved] = $true
+                Copy-Item -LiteralPath $path -Destination (Join-Path $Destination $saved) -Force
+                Add-Item 'DataFile' $name $saved
+                Log OK ('{0}: {1:N1} MB' -f $name, ((Get-Item -LiteralPath $path).Length / 1MB))
+            }
         }
     }
 }
