@@ -113,9 +113,10 @@ foreach ($item in $items) {
                 $target = [Environment]::ExpandEnvironmentVariables($item.Target)
                 $backupAs = $item.Target -replace '%', ''
                 $files = @(if (Test-Path -LiteralPath $saved -PathType Leaf) { Get-Item -LiteralPath $saved } else { Get-ChildItem -LiteralPath $saved -Recurse -File })
+                $root = (Get-Item -LiteralPath $saved).FullName
                 $replaced = 0
                 foreach ($f in $files) {
-                    $relative = $f.FullName.Substring((Get-Item -LiteralPath $saved).FullName.Length).TrimStart('\', '/')
+                    $relative = $f.FullName.Substring($root.Length).TrimStart('\', '/')
                     $to = if ($relative) { Join-Path $target $relative } else { $target }
                     if (Test-Path -LiteralPath $to) { $replaced++ }
                     if (-not $WhatIf) { Install-File $f.FullName $to $(if ($relative) { Join-Path $backupAs $relative } else { $backupAs }) }
