@@ -168,18 +168,19 @@ public static class ScriptRunner {
             psi.UseShellExecute = false;
             psi.CreateNoWindow = true;
             psi.RedirectStandardOutput = true;
-            // Stderr is redirected but never read; a probe writing a lot to it could stall on a
-            // full pipe.
+            // Stderr is redirected and drained unread, so a probe writing a lot to it cannot stall
+            // on a full pipe.
             psi.RedirectStandardError = true;
             psi.StandardOutputEncoding = Encoding.UTF8;
             using (Process p = Process.Start(psi)) {
-                // Reading stdout to the end first means the timeout below only begins once the
-                // script closes its output; a probe that hangs with stdout open blocks here.
-                string output = p.StandardOutput.ReadToEnd();
+                // Both streams are read in the background, so the timeout below runs from the start
+                // even for a probe that hangs with stdout open.
+                Task<string> output = p.StandardOutput.ReadToEndAsync();
+                p.StandardError.ReadToEndAsync();
                 // A killed probe still returns whatever it printed before, so callers get partial
                 // output, not an error.
                 if (!p.WaitForExit(timeoutSeconds * 1000)) { try { p.Kill(); } catch { } }
-                return output;
+                return output.Result;
             }
         } finally { try { File.Delete(tempPath); } catch { } }
     }

@@ -32,6 +32,17 @@ namespace OfficeMigrationAssistant.Tests
         }
 
         [Fact]
+        public async Task RunSnippetHandsBackStdoutOfAProbeThatFillsItsErrorStream()
+        {
+            using (new StandInPc())
+            {
+                var run = Task.Run(() => ScriptRunner.RunSnippet("[Console]::Error.Write('x' * 200000)\n'done'\n"));
+                Assert.Same(run, await Task.WhenAny(run, Task.Delay(60000)));
+                Assert.Equal("done", (await run).Trim());
+            }
+        }
+
+        [Fact]
         public void CopyTreeLeavesTheLogOutAndOverwritesAnEarlierCopy()
         {
             using (var pc = new StandInPc())
