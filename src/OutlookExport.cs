@@ -189,9 +189,11 @@ namespace OfficeMigrationAssistant
                     {
                         // The folder's calendar exporter writes the .ics file.
                         dynamic exporter = folder.GetCalendarExporter();
-                        // Full details, attachments and private items are included, and
-                        // working-hours filtering is off, so the whole calendar is exported.
+                        // Full details, attachments and private items are included, and the
+                        // date range and working-hours filtering are off, so the whole calendar
+                        // is exported.
                         exporter.CalendarDetail = olFullDetails;
+                        exporter.IncludeWholeCalendar = true;
                         exporter.IncludeAttachments = true;
                         exporter.IncludePrivateDetails = true;
                         exporter.RestrictToWorkingHours = false;
