@@ -19,6 +19,7 @@ namespace OfficeMigrationAssistant
     {
         TabControl tabs;
         RichTextBox log;
+        Font logBold;
         ToolStripStatusLabel status;
         StatusStrip statusStrip;
         CancellationTokenSource cancel;
@@ -78,6 +79,7 @@ namespace OfficeMigrationAssistant
                 WordWrap = false,
                 ScrollBars = RichTextBoxScrollBars.Both
             };
+            logBold = new Font(log.Font, FontStyle.Bold);
             logGroup.Controls.Add(log);
             layout.Controls.Add(logGroup, 0, 1);
 
@@ -722,7 +724,7 @@ namespace OfficeMigrationAssistant
             // applies only to the appended text. The caret is then scrolled into view.
             log.SelectionStart = log.TextLength;
             log.SelectionColor = color;
-            log.SelectionFont = new Font(log.Font, level == LogLevel.Step ? FontStyle.Bold : FontStyle.Regular);
+            log.SelectionFont = level == LogLevel.Step ? logBold : log.Font;
             log.AppendText(message + Environment.NewLine);
             log.SelectionStart = log.TextLength;
             log.ScrollToCaret();
