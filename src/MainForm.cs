@@ -559,7 +559,7 @@ namespace OfficeMigrationAssistant
                     int count = OutlookExport.ContactsToCsv(
                         chosen.Select(x => x.FolderPath),
                         file,
-                        missing => BeginInvoke((Action)delegate { WriteLine(LogLevel.Info, "  " + missing); }));
+                        message => BeginInvoke((Action)delegate { WriteLine(LogLevel.Info, "  " + message); }));
 
                     BeginInvoke((Action)delegate
                     {
